@@ -6,27 +6,15 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 
-using PXCommands = EvraNix.Service.WelbelioXMLCommandsData;
-using XC = EvraNix.Service.WelbelioXMLCommandsConfig;
-using LOW = EvraNix.Service.UserPresentationLayout;
-using VC = EvraNix.Service.WelbelioViewConfiguration;
 using System.Runtime.Serialization.Formatters.Binary;
 using Newtonsoft.Json;
 using System.Runtime.Serialization.Json;
 using System.Data.SqlClient;
 using System.Transactions;
-using SystemActions;
 using EvraNix.Models;
 using EvraNix.Extenstions;
-using EvraNix.Apm;
 using System.Diagnostics;
 using WelbelioConsole;
-using EvraNix.ExternalIntegration;
-using ExternalSystemEntityCalls;
-using ExternalSystemEntityCalls.ExternalSystemEntities._WelbelioHRApi;
-using ExternalSystemEntityCalls.ExternalSystemEntities._Insert;
-using EvraNix.ExternalIntegration.EventHandlers;
-using EvraNix.Service.External;
 
 namespace EvraNix.Service
 {
@@ -244,7 +232,7 @@ namespace EvraNix.Service
                         {
                             responseId = (int)EvraNixExternalEventState.TransactionError;
                             rowToDelete = false;
-                            // rowCommit set here is what makes the StartProcessExecution step
+                            // rowCommit set here is what makes the process start step
                             // below get skipped, so the event is only marked finished with
                             // TransactionError.
                             rowCommit = true;
@@ -260,7 +248,7 @@ namespace EvraNix.Service
                     }
                     timer.Stop();
                     // rowToDelete still true means no settling state was seen in time. The event
-                    // is still passed to StartProcessExecution, but it is recorded as
+                    // is still passed to the process start step, but it is recorded as
                     // TransactionWaitTimeout.
                     if (rowToDelete == true)
                     {
@@ -278,13 +266,10 @@ namespace EvraNix.Service
 
                 var spanAddInstance = apm.StartSpan("ProcessDelayedEventTask_StartProcessExecution", "exec");
                 // Only the TransactionError branch sets rowCommit. Waiting, timed-out and
-                // transaction-less events all reach StartProcessExecution.
+                // transaction-less events all reach the process start step.
                 if (!rowCommit)
                 {
-                    string sqlStmt = "[WelbelioWF].[StartProcessExecution]";
-                    var paramsList = new List<SqlParameter>();
-                    paramsList.Add(new SqlParameter("@ExternalEventId", externalEvent.Id));
-                    EvraNixDatabaseService.ExecuteNonQuery(sqlStmt, paramsList, true);
+                    ExecuteProcessStartAndInsert(externalEvent);
                 }
                 spanAddInstance?.End();
 
@@ -635,7 +620,7 @@ namespace EvraNix.Service
                 {
                     new SqlParameter("@taskId", taskId)
                 });
-            const int holdEnabled = (int)EvraNixTaskHoldState.On;
+            const int holdEnabled = (int)EvraNixEnums.TaskHoldStatuses.Enabled;
             // A NULL Hold value, or a missing task, counts as not on hold.
             return val == holdEnabled;
         }

@@ -18,6 +18,21 @@ namespace EvraNix.Service
         public DateTime? Date;
     }
 
+    /// <summary>
+    /// Plain data holder filled from the first row of the shipment errors function.
+    /// </summary>
+    public class EvraNixShipmentErrors
+    {
+        public string ErrorMessage;
+        public string StackTrace;
+        public DateTime? Date;
+        public int ObjectId;
+        public int ObjectTypeId;
+        public string DocumentOrderNumber;
+        public string DocumentStorageNumber;
+        public int? DocumentStorageId;
+    }
+
     
     public static class EvraNixShipmentService
     {
