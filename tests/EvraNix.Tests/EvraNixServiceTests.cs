@@ -64,7 +64,7 @@ row 7 | 0 | 127 | 23 | 59");
             var insert = Sent(Shared, "INSERT INTO [WelbelioWF].[ProcessExecution]").Single();
             var todayAt2359 = DateTime.Today.AddHours(23).AddMinutes(59);
             Assert.Equal(DateTime.Now < todayAt2359 ? todayAt2359 : todayAt2359.AddDays(1), insert.Parameters["@ScheduleDate"]);
-            Assert.Equal("3,4,10,01.12.2026 08:00:00,ctx", string.Join(",", insert.Parameters.Values.Take(5).Select(v => v is DateTime d ? d.ToString("dd.MM.yyyy HH:mm:ss") : v)));
+            Assert.Equal(new object[] { 3, 4, 10, new DateTime(2026, 12, 1, 8, 0, 0), "ctx" }, insert.Parameters.Values.Take(5));
             Assert.Equal(7, Sent(Shared, "[ProcessStartCondition]").Single().Parameters["@SqlStartConditionId"]);
             Assert.Equal((int)EvraNixExternalEventState.WithoutTransaction, response.ResponseId);
             Assert.Equal(response.ResponseId, Sent(Shared, "SET [ExecutionStatus]").Single().Parameters["@executionStatus"]);
