@@ -64,8 +64,9 @@ namespace EvraNix
             ResponseId = taskResponse.ResponseId;
             ResponseObjectId = taskResponse.ResponseObjectId;
             ResponseObjectTypeId = taskResponse.ResponseObjectTypeId;
-            // ResponseData is never assigned here, so a copy always has null ResponseData whatever
-            // preventFromCopyingLargeObjects is.
+            // ResponseData is the large object: it is left null only when the caller asks for that.
+            if (!preventFromCopyingLargeObjects)
+                ResponseData = taskResponse.ResponseData;
             ResponseText = taskResponse.ResponseText;
             ResponseSystemError = taskResponse.ResponseSystemError;
             // Copied so that a copy of a scheduled response stays scheduled rather than turning

@@ -23,9 +23,9 @@ namespace EvraNix.Tests
         }
 
         [Fact]
-        public void TaskResponse_CopyKeepsTheScheduleState()
+        public void TaskResponse_CopyKeepsTheScheduleStateAndTheDataUnlessPrevented()
         {
-            var response = new EvraNixTaskResponse { Id = 4, ResponseText = "ok" };
+            var response = new EvraNixTaskResponse { Id = 4, ResponseText = "ok", ResponseData = new byte[] { 1, 2 } };
             response.ScheduleExecution(new DateTime(2026, 12, 20, 6, 0, 0));
 
             var copy = new EvraNixTaskResponse(response);
@@ -35,6 +35,8 @@ namespace EvraNix.Tests
             Assert.Equal(new DateTime(2026, 12, 20, 6, 0, 0), copy.ProcessScheduleDate);
             Assert.True(copy.ResponseSystemError);
             Assert.False(copy.ResponseSystemErrorIsRestartingProcess);
+            Assert.Equal(new byte[] { 1, 2 }, copy.ResponseData);
+            Assert.Null(new EvraNixTaskResponse(response, preventFromCopyingLargeObjects: true).ResponseData);
         }
 
         [Fact]
