@@ -90,6 +90,8 @@ namespace EvraNix
             lock (_processingObjectLock)
             {
                 var transaction = _apmService.StartTransaction(EvraNixSettings.Apm.TransactionName_DeleteExternalEvents_OnTimerElapsed);
+                // A run at the window's start counts too, so rescheduling inside the window goes to the next day.
+                _currentTimeSchedulerStarted = true;
                 try
                 {
                     $"[{EvraNixSettings.DatabaseName}] Rozpoczęto usuwanie zdarzeń".WriteMessage();
@@ -137,13 +139,17 @@ namespace EvraNix
 
                 // Example: start hour 22 and limit hour 4 give start today 22:00; limit today
                 // 04:00 is earlier, so it moves to tomorrow 04:00 and the window crosses midnight.
+                // Before 04:00 the window that began yesterday at 22:00 is still open, so the start
+                // moves back a day instead.
                 var start = now.Date.AddHours(_deleteExternalEventsStartHour);
                 var limit = now.Date.AddHours(_deleteExternalEventsHourLimit);
-                if (start > limit)
+                if (start > limit && now < limit)
+                    start = start.AddDays(-1);
+                else if (start > limit)
                     limit = limit.AddDays(1);
 
                 DateTime newStart;
-                // Starts right away only on the first call that lands inside the window; the flag
+                // Starts right away only on a call inside the window before any run; the flag
                 // stays true afterwards, so later calls inside the window go to the next day.
                 if (now >= start && now < limit && !_currentTimeSchedulerStarted)
                 {
