@@ -637,11 +637,11 @@ namespace EvraNix.Service
 
         public static List<int> GetExternalEventIdsByFGUID(string fguid)
         {
-            // The result of the null-conditional lookup is passed straight to Select.
-            return (EvraNixDatabaseService.GetDataTable(
+            // With no result set the lookup gives null, and the list is empty.
+            return EvraNixDatabaseService.GetDataTable(
                                "SELECT ID FROM [WelbelioWF].[ExternalEvent] WITH(NOLOCK) WHERE [FGUID] = @fguid",
                                new List<SqlParameter> { new SqlParameter("fguid", fguid) }, null, null, false)?
-                               .AsEnumerable()).Select(dr => dr.Field<int>(0)).ToList();
+                               .AsEnumerable().Select(dr => dr.Field<int>(0)).ToList() ?? new List<int>();
         }
 
         public static int? GetExternalEventIdByFGUID(string fguid, int externalSystemId)
@@ -726,8 +726,9 @@ namespace EvraNix.Service
                 {
                     // The release is in finally, so the mutex is freed even if the procedure
                     // throws. Ownership is also taken when AbandonedMutexException is caught, so
-                    // the release is valid then too.
+                    // the release is valid then too. The handle is closed after it.
                     m.ReleaseMutex();
+                    m.Dispose();
                 }
             }
 
