@@ -202,8 +202,8 @@ namespace EvraNix.Service
                 var spanCheckTransaction = apm.StartSpan("ProcessDelayedEventTask_CheckSqlTransaction", "exec");
 
 
-                bool rowToDelete = true;
-                bool rowCommit = false;
+                bool waitingForTransaction = true;
+                bool transactionFailed = false;
                 responseId = (int)EvraNixExternalEventState.WaitingForExecutionWorker;
                 if (externalEvent.TransactionId != null)
                 {
@@ -212,7 +212,7 @@ namespace EvraNix.Service
                     // The loop polls the source transaction until its state settles or the timeout
                     // passes. With the default 2000 ms and a 300 ms pause per pass, that is about
                     // seven lookups before giving up.
-                    while (rowToDelete && timer.ElapsedMilliseconds < transactionWaitTimeoutMS)
+                    while (waitingForTransaction && timer.ElapsedMilliseconds < transactionWaitTimeoutMS)
                     {
                         var transactionState = EvraNixDatabaseService.GetSqlServerTransactionState(externalEvent.TransactionId.Value);
                         responseText = $"TransactionState: '{(transactionState.HasValue ? transactionState.Value.ToString() : $"NULL")}'";
@@ -225,21 +225,21 @@ namespace EvraNix.Service
                             || transactionState.Value == 4
                             )
                         {
-                            rowToDelete = false;
+                            waitingForTransaction = false;
                             responseId = (int)EvraNixExternalEventState.WaitingForExecutionWorker;
                         }
                         else if (transactionState.Value == 7 || transactionState.Value == 8)
                         {
                             responseId = (int)EvraNixExternalEventState.TransactionError;
-                            rowToDelete = false;
-                            // rowCommit set here is what makes the process start step
+                            waitingForTransaction = false;
+                            // transactionFailed set here is what makes the process start step
                             // below get skipped, so the event is only marked finished with
                             // TransactionError.
-                            rowCommit = true;
+                            transactionFailed = true;
                         }
                         else
                         {
-                            rowToDelete = true;
+                            waitingForTransaction = true;
                         }
 
                         // The pause is skipped once the timeout has already passed, so the last
@@ -247,10 +247,10 @@ namespace EvraNix.Service
                         if (timer.ElapsedMilliseconds < transactionWaitTimeoutMS) System.Threading.Thread.Sleep(300);
                     }
                     timer.Stop();
-                    // rowToDelete still true means no settling state was seen in time. The event
-                    // is still passed to the process start step, but it is recorded as
+                    // waitingForTransaction still true means no settling state was seen in time.
+                    // The event is still passed to the process start step, but it is recorded as
                     // TransactionWaitTimeout.
-                    if (rowToDelete == true)
+                    if (waitingForTransaction)
                     {
                         responseId = (int)EvraNixExternalEventState.TransactionWaitTimeout;
                     }
@@ -260,14 +260,14 @@ namespace EvraNix.Service
                     // Without a TransactionId there is nothing to wait for, so processing starts
                     // at once.
                     responseId = (int)EvraNixExternalEventState.WithoutTransaction;
-                    rowToDelete = false;
+                    waitingForTransaction = false;
                 }
                 spanCheckTransaction?.End();
 
                 var spanAddInstance = apm.StartSpan("ProcessDelayedEventTask_StartProcessExecution", "exec");
-                // Only the TransactionError branch sets rowCommit. Waiting, timed-out and
+                // Only the TransactionError branch sets transactionFailed. Waiting, timed-out and
                 // transaction-less events all reach the process start step.
-                if (!rowCommit)
+                if (!transactionFailed)
                 {
                     ExecuteProcessStartAndInsert(externalEvent);
                 }
@@ -307,14 +307,14 @@ namespace EvraNix.Service
             // This runs the same polling rules as the inline loop in ProcessDelayedEventTask. The
             // return value is true only for states 7 and 8, and responseId and responseText are
             // filled the same way.
-            bool rowToDelete = true;
-            bool rowCommit = false;
+            bool waitingForTransaction = true;
+            bool transactionFailed = false;
             responseId = (int)EvraNixExternalEventState.WaitingForExecutionWorker;
             if (externalEvent.TransactionId != null)
             {
                 Stopwatch timer = new Stopwatch();
                 timer.Start();
-                while (rowToDelete && timer.ElapsedMilliseconds < transactionWaitTimeoutMS)
+                while (waitingForTransaction && timer.ElapsedMilliseconds < transactionWaitTimeoutMS)
                 {
                     var transactionState = EvraNixDatabaseService.GetSqlServerTransactionState(externalEvent.TransactionId.Value);
                     responseText = $"TransactionState: '{(transactionState.HasValue ? transactionState.Value.ToString() : $"NULL")}'";
@@ -323,24 +323,24 @@ namespace EvraNix.Service
                         || transactionState.Value == 6
                         || transactionState.Value == 4)
                     {
-                        rowToDelete = false;
+                        waitingForTransaction = false;
                         responseId = (int)EvraNixExternalEventState.WaitingForExecutionWorker;
                     }
                     else if (transactionState.Value == 7 || transactionState.Value == 8)
                     {
                         responseId = (int)EvraNixExternalEventState.TransactionError;
-                        rowToDelete = false;
-                        rowCommit = true;
+                        waitingForTransaction = false;
+                        transactionFailed = true;
                     }
                     else
                     {
-                        rowToDelete = true;
+                        waitingForTransaction = true;
                     }
 
                     if (timer.ElapsedMilliseconds < transactionWaitTimeoutMS) System.Threading.Thread.Sleep(300);
                 }
                 timer.Stop();
-                if (rowToDelete == true)
+                if (waitingForTransaction)
                 {
                     responseId = (int)EvraNixExternalEventState.TransactionWaitTimeout;
                 }
@@ -348,9 +348,9 @@ namespace EvraNix.Service
             else
             {
                 responseId = (int)EvraNixExternalEventState.WithoutTransaction;
-                rowToDelete = false;
+                waitingForTransaction = false;
             }
-            return rowCommit;
+            return transactionFailed;
         }
         /// <summary>
         /// Wykonaj procedurę i wattuj SqlStartProcess
