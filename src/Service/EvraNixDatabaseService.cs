@@ -13,7 +13,7 @@ namespace EvraNix.Service
     /// </summary>
     public static class EvraNixDatabaseService
     {
-        private const int DeadlockErrorNumber = 1205;
+        internal const int DeadlockErrorNumber = 1205;
         private const int DeadlockAttempts = 3;
 
         /// <summary>

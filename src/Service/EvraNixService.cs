@@ -215,7 +215,7 @@ namespace EvraNix.Service
                     while (waitingForTransaction && timer.ElapsedMilliseconds < transactionWaitTimeoutMS)
                     {
                         var transactionState = EvraNixDatabaseService.GetSqlServerTransactionState(externalEvent.TransactionId.Value);
-                        responseText = $"TransactionState: '{(transactionState.HasValue ? transactionState.Value.ToString() : $"NULL")}'";
+                        responseText = $"TransactionState: '{(transactionState.HasValue ? transactionState.Value.ToString() : "NULL")}'";
                         // A missing state, or states 3, 4 and 6, end the wait and let the process
                         // executions start. States 7 and 8 end the wait without starting them. Any
                         // other state keeps polling.
@@ -317,7 +317,7 @@ namespace EvraNix.Service
                 while (waitingForTransaction && timer.ElapsedMilliseconds < transactionWaitTimeoutMS)
                 {
                     var transactionState = EvraNixDatabaseService.GetSqlServerTransactionState(externalEvent.TransactionId.Value);
-                    responseText = $"TransactionState: '{(transactionState.HasValue ? transactionState.Value.ToString() : $"NULL")}'";
+                    responseText = $"TransactionState: '{(transactionState.HasValue ? transactionState.Value.ToString() : "NULL")}'";
                     if (!transactionState.HasValue
                         || transactionState.Value == 3
                         || transactionState.Value == 6
@@ -482,19 +482,19 @@ namespace EvraNix.Service
         private static bool ValidateScheduleData(byte scheduleIsWorkingDay, byte scheduleDays, byte scheduleHour, byte scheduleMinute)
         {
             // Only working-mode values 0, 1 and 2 are accepted.
-            if (scheduleIsWorkingDay > 2)
+            if (scheduleIsWorkingDay > (byte)ScheduleWorkingMode.WorkingDaysAndSaturday)
             {
                 return false;
             }
 
             // The day mask fits in seven bits, so 127 (all seven bits set) is the largest accepted
             // value. A mask of 0 selects no day and is rejected.
-            if (scheduleDays > (byte)127)
+            if (scheduleDays > 127)
             {
                 return false;
             }
 
-            if (scheduleDays == (byte)0)
+            if (scheduleDays == (byte)DaysOfWeekMask.None)
             {
                 return false;
             }
@@ -527,7 +527,7 @@ namespace EvraNix.Service
                     // 1205 is SQL Server's deadlock-victim error and -2 is the SqlClient command
                     // timeout. Both are reported as DbTransactionDeadLock. Every other failure
                     // becomes -4.
-                    if (sqlException.Number == 1205 || sqlException.Number == -2)
+                    if (sqlException.Number == EvraNixDatabaseService.DeadlockErrorNumber || sqlException.Number == -2)
                     {
                         responseId = (int)EvraNixExternalEventState.DbTransactionDeadLock;
                     }
@@ -594,7 +594,6 @@ namespace EvraNix.Service
             if (ent == null) throw new Exception($"Nie znaleziono wpisu ExternalEvent. Id: '{externalEventId}'");
 
             ProcessDelayedEventTask(ent, out responseId, out responseText, transactionWaitTimeoutMS);
-            return;
         }
 
         /// <summary>
@@ -620,9 +619,8 @@ namespace EvraNix.Service
                 {
                     new SqlParameter("@taskId", taskId)
                 });
-            const int holdEnabled = (int)EvraNixEnums.TaskHoldStatuses.Enabled;
             // A NULL Hold value, or a missing task, counts as not on hold.
-            return val == holdEnabled;
+            return val == (int)EvraNixEnums.TaskHoldStatuses.Enabled;
         }
         #endregion
 
