@@ -7,7 +7,7 @@ using EvraNix.Service;
 namespace EvraNix.Example
 {
     /// <summary>
-    /// A host program: App.config gives the library its settings, and each database job is
+    /// A host program: App.config gives the library its settings, and each database call is
     /// called once against the SQL Server stand-in that run.sh starts with replies.txt.
     /// </summary>
     public static class Program
