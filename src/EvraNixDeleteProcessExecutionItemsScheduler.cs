@@ -143,10 +143,13 @@ namespace EvraNix
                 // moves back a day instead.
                 var start = now.Date.AddHours(_deleteExternalEventsStartHour);
                 var limit = now.Date.AddHours(_deleteExternalEventsHourLimit);
-                if (start > limit && now < limit)
-                    start = start.AddDays(-1);
-                else if (start > limit)
-                    limit = limit.AddDays(1);
+                if (start > limit)
+                {
+                    if (now < limit)
+                        start = start.AddDays(-1);
+                    else
+                        limit = limit.AddDays(1);
+                }
 
                 DateTime newStart;
                 // Starts right away only on a call inside the window before any run; the flag
